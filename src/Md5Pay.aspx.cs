@@ -150,7 +150,7 @@ namespace tenpay_med_aspx
             ma_vpay.Mch_price = Convert.ToInt32(total_fee);
             ma_vpay.Transport_fee = Convert.ToInt32(transport_fee);
             ma_vpay.Mch_desc = deskotp;
-            ma_vpay.Mch_vno = out_trade_no + "";
+            ma_vpay.Mch_vno = id + "";  //财付通返回时按 YX_ID 更新订单
             ma_vpay.Transport_desc = Yunfei_description;
 
 

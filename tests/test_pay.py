@@ -66,3 +66,27 @@ def test_pay_for_unknown_order_shows_error(db):
     answer = pay(404)
     assert answer.status_code == 200
     assert re.search(r'<span id="labErrmsg">缺少参数：\w+</span>', answer.text)
+
+
+def paid_order(db):
+    vno = dict(parse_qsl(urlsplit(pay(5).headers["Location"]).query))["mch_vno"]
+    db.execute("update YX_OrderForm set YX_OrderStart = 1 where YX_ID = 5")
+    return vno
+
+
+def test_notify_sets_state_of_the_order_paid(db):
+    vno = paid_order(db)
+    assert "retcode:" not in tenpay_calls("paynotify.aspx", vno, good_sign=False)
+    assert order_state(db) == 1
+    assert tenpay_calls("paynotify.aspx", vno).startswith("retcode:0<br/>status:3<br/>")
+    assert order_state(db) == 2
+
+
+def test_return_page_shows_each_outcome(db):
+    vno = paid_order(db)
+    assert tenpay_calls("payshow.aspx", vno, good_sign=False).startswith("认证签名失败")
+    assert tenpay_calls("payshow.aspx", vno, retcode=1).startswith("支付失败")
+    assert tenpay_calls("payshow.aspx", vno, status=4).startswith("异常错误")
+    assert order_state(db) == 1
+    assert tenpay_calls("payshow.aspx", vno).startswith("支付成功")
+    assert order_state(db) == 2
