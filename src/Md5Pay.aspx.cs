@@ -73,6 +73,7 @@ namespace tenpay_med_aspx
             }
             catch
             {
+                exsql.Close();  //关闭未关的读取器，后面的查询才能重开连接
                 DrabeTra.DrabeTra_fc.Show_Msg("订单有误");
             }
             #endregion
