@@ -34,7 +34,7 @@ namespace tenpay_med_aspx
         private DrabeTra.YX_sql exsql = new DrabeTra.YX_sql();
         protected void btPay_Click(object sender, EventArgs e)
         {
-            string deskotp = "dfdffd";
+            string mch_desc = "dfdffd";
             string title = Request["attach"]; //如果只有一个商品则用商品名当做商品检索描述
             long out_trade_no = 0;
             int type = Convert.ToInt32(Request["type"]);
@@ -89,16 +89,16 @@ namespace tenpay_med_aspx
                 if (dr.Read())
                 {
 
-                    deskotp = dr["YX_ProductName"].ToString();
+                    mch_desc = dr["YX_ProductName"].ToString();
                     title = dr["YX_ProductName"].ToString();
                     int YX_yhdyf = int.Parse(dr["YX_yhdyf"].ToString());
                     if (YX_yhdyf == 1)
                     {
-                        Yunfei_description = "卖家承担运费"; ;
+                        Yunfei_description = "卖家承担运费";
                     }
                     else if (YX_yhdyf == 2)
                     {
-                        Yunfei_description = "买家承担运费"; ;
+                        Yunfei_description = "买家承担运费";
                     }
                 }
                 else
@@ -150,7 +150,7 @@ namespace tenpay_med_aspx
             ma_vpay.Mch_name = title;
             ma_vpay.Mch_price = Convert.ToInt32(total_fee);
             ma_vpay.Transport_fee = Convert.ToInt32(transport_fee);
-            ma_vpay.Mch_desc = deskotp;
+            ma_vpay.Mch_desc = mch_desc;
             ma_vpay.Mch_vno = id + "";  //财付通返回时按 YX_ID 更新订单
             ma_vpay.Transport_desc = Yunfei_description;
 
